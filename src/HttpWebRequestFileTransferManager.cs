@@ -199,10 +199,9 @@ namespace Torritix.Asimov.Transfer
                         return segment.State;
                     }
 
-                    // Positions are inclusive, so this is one byte less than the segment length;
-                    // the reported total can fall short of the content size by one byte per
-                    // segment.
-                    tempTransferedBytes = (segment.EndPosition - segment.StartPosition);
+                    // Positions are inclusive; a single segment ends at the content length, one
+                    // past the last byte, so the count stops at the content size.
+                    tempTransferedBytes = (Math.Min(segment.EndPosition + 1, remoteContentSize) - segment.StartPosition);
 
                     transferedBytes += tempTransferedBytes;
                     //Invoke segment function
@@ -330,7 +329,7 @@ namespace Torritix.Asimov.Transfer
             var remainSegmentCount = (int)(fileSize%singleSegmentSize);
 
             _startPosition = 0;
-            _endPosition = singleSegmentSize;
+            _endPosition = singleSegmentSize - 1;
             _segments = new List<HttpWebResponseSegment>();
 
             // Without Accept-Ranges set to bytes, the whole file is fetched as a single segment.
@@ -347,8 +346,8 @@ namespace Torritix.Asimov.Transfer
 
             for (var i = 0; i < segmentCount; i++)
             {
-                // The first segment is 0 to singleSegmentSize inclusive, one byte more than the
-                // size; each later segment starts one byte after the previous end.
+                // Each segment holds singleSegmentSize bytes, bounds inclusive; each later segment
+                // starts one byte after the previous end.
                 var segment = new HttpWebResponseSegment { StartPosition = _startPosition, EndPosition = (_endPosition) };
                 _segments.Add(segment);
                 _startPosition = (_endPosition + 1);
@@ -357,9 +356,8 @@ namespace Torritix.Asimov.Transfer
 
             if (remainSegmentCount > 0)
             {
-                // The last segment ends remainSegmentCount bytes after its start, which can reach
-                // past the last byte of the file.
-                var remain = new HttpWebResponseSegment { StartPosition = _startPosition, EndPosition = _startPosition + remainSegmentCount };
+                // The last segment holds the remaining bytes and ends at the last byte of the file.
+                var remain = new HttpWebResponseSegment { StartPosition = _startPosition, EndPosition = _startPosition + remainSegmentCount - 1 };
                 _segments.Add(remain);
             }
 

@@ -7,7 +7,7 @@ namespace Torritix.Asimov.Transfer
     /// <summary>
     /// Allows the download of file over HTTP/FTP protocol and asynchronous access to transfer operations and transfer progress
     /// </summary>
-    internal class WebRequestFileTransferManager : IFileTransferManager
+    public class WebRequestFileTransferManager : IFileTransferManager
     {
         private List<IFileTransferOperation> _webReqOperations;
         private object _operationsLock = new object();
