@@ -16,17 +16,18 @@ namespace Torritix.Asimov.Transfer
     public class HttpWebRequestFileTransferManager : IHttpWebRequestFileTransferManager
     {
         /// <summary>
-        /// Shared by every instance because the download operation and the stop flag are static;
+        /// Shared by every instance because the last started operation and the stop flag are static;
         /// CancelDownload and RetryDownload act on whichever download ran last.
         /// </summary>
         private static readonly ILog Logger = LogManager.GetLogger(typeof(HttpWebRequestFileTransferManager));
         private static readonly object StopLock = new object();
         private List<HttpWebResponseSegment> _segments;
         /// <summary>
-        /// Static so that the static CancelDownload can reach it; a second concurrent DownLoad call
-        /// replaces it for both callers.
+        /// Static so that the static CancelDownload can reach it; it holds the last started
+        /// download, while each manager works on and disposes its own operation.
         /// </summary>
         private static HttpWebRequestFileTransferOperation _downLoader;
+        private HttpWebRequestFileTransferOperation _operation;
         private long _startPosition;
         private long _endPosition;
         private static bool _stop;
@@ -141,7 +142,7 @@ namespace Torritix.Asimov.Transfer
             {
                 // The constructor already contacts the server to learn the size and range support,
                 // and it creates or truncates the local file.
-                _downLoader = new HttpWebRequestFileTransferOperation(remote.ToString(), local, webProxy, appName, true);
+                _downLoader = _operation = new HttpWebRequestFileTransferOperation(remote.ToString(), local, webProxy, appName, true);
 
                 //Logging files currently transferred
                 LogManager.CustomLog(customLogger, Logger, logger => { logger.Info($"Starting Download of : {remote}"); });
@@ -151,11 +152,11 @@ namespace Torritix.Asimov.Transfer
                 var ftp = remote.Scheme == Uri.UriSchemeFtp;
                 if (ftp)
                 {
-                    remoteContentSize = _downLoader.FtpFileSize;
+                    remoteContentSize = _operation.FtpFileSize;
                 }
                 else
                 {
-                    remoteContentSize = _downLoader.FileSize;
+                    remoteContentSize = _operation.FileSize;
                 }
 
                 // Must run after the operation exists, because the split depends on its range
@@ -181,15 +182,15 @@ namespace Torritix.Asimov.Transfer
 
                     if (localFile)
                     {
-                        _downLoader.DownloadLocalFileStream(segment, webProxy, customLogger);
+                        _operation.DownloadLocalFileStream(segment, webProxy, customLogger);
                     }
                     else if (ftp)
                     {
-                        _downLoader.DownloadFtpFileStream(segment, webProxy, customLogger);
+                        _operation.DownloadFtpFileStream(segment, webProxy, customLogger);
                     }
                     else
                     {
-                        _downLoader.DownloadStream(segment, webProxy, appName, customLogger);
+                        _operation.DownloadStream(segment, webProxy, appName, customLogger);
                     }
 
                     // The first failed segment ends the download, and the bytes already written
@@ -232,7 +233,7 @@ namespace Torritix.Asimov.Transfer
             {
                 // Closes the size response and the local file on every path, including the early
                 // returns for cancel and failed segments.
-                _downLoader?.Dispose();
+                _operation?.Dispose();
             }
 
             return status;
@@ -333,7 +334,7 @@ namespace Torritix.Asimov.Transfer
             _segments = new List<HttpWebResponseSegment>();
 
             // Without Accept-Ranges set to bytes, the whole file is fetched as a single segment.
-            if (!_downLoader.IsChunkDownloadSupported)
+            if (!_operation.IsChunkDownloadSupported)
             {
                 LogManager.CustomLog(customLogger, Logger, logger => { logger.Debug("Chunk download not supported"); });
 

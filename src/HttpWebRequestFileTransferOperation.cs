@@ -148,7 +148,16 @@ namespace Torritix.Asimov.Transfer
 
             // FileMode.Create truncates an existing file, so a new operation always writes from
             // byte zero.
-            _fileStream = new FileStream(outputFile, FileMode.Create);
+            try
+            {
+                _fileStream = new FileStream(outputFile, FileMode.Create);
+            }
+            catch (Exception)
+            {
+                // The constructor fails, so Dispose never runs; the response is closed here.
+                _res?.Close();
+                throw;
+            }
         }
 
         /// <summary>

@@ -61,9 +61,11 @@ namespace Torritix.Asimov.Transfer
 
         public Task<IReadOnlyList<ITransferOperation>> GetOperationListAsync()
         {
-            // A read-only view over the live list, not a copy; operations added later show up in
-            // it.
-            return Task.FromResult<IReadOnlyList<ITransferOperation>>(_webReqOperations.AsReadOnly());
+            // A copy taken under the lock; operations added later do not show up in it.
+            lock (_operationsLock)
+            {
+                return Task.FromResult<IReadOnlyList<ITransferOperation>>(_webReqOperations.ToArray());
+            }
         }
 
         private void addOperation(IFileTransferOperation op)
@@ -79,11 +81,13 @@ namespace Torritix.Asimov.Transfer
         /// </summary>
         public void Dispose()
         {
-            // Iterates without the lock, so an operation added at the same moment can invalidate
-            // the enumeration.
-            foreach (var op in _webReqOperations)
+            // Iterates under the lock, so an operation added at the same moment waits for it.
+            lock (_operationsLock)
             {
-                op.Cancel();
+                foreach (var op in _webReqOperations)
+                {
+                    op.Cancel();
+                }
             }            
         }
     }

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using Torritix.Asimov.Logger;
 using Xunit;
 
@@ -41,6 +42,27 @@ namespace Torritix.Asimov.Transfer.Tests
                 Assert.Equal(data.Length, r.TotalBytesToTransfer);
             });
             Assert.Equal(new long[] { 3145728, 2 * 3145728, data.Length }, reports.ConvertAll(r => r.BytesTransferred));
+        }
+
+        [Fact]
+        public async Task TwoManagersDownLoadAtOnce()
+        {
+            using var server = new TestHttpServer();
+            var first = server.Serve("first.bin", 3145728 + 1);
+            var second = server.Serve("second.bin", 10);
+            server.HeldPath = "first.bin";
+            var firstLocal = Path.Combine(_folder, "first.bin");
+            var secondLocal = Path.Combine(_folder, "second.bin");
+
+            var firstDownLoad = Task.Run(() => _manager.DownLoad("test", new Uri(server.BaseUri, "first.bin"), firstLocal));
+            server.Held.Wait();
+            var secondStatus = new HttpWebRequestFileTransferManager().DownLoad("test", new Uri(server.BaseUri, "second.bin"), secondLocal);
+            server.Release.Set();
+
+            Assert.Equal(WebExceptionStatus.Success, secondStatus);
+            Assert.Equal(WebExceptionStatus.Success, await firstDownLoad);
+            Assert.Equal(first, File.ReadAllBytes(firstLocal));
+            Assert.Equal(second, File.ReadAllBytes(secondLocal));
         }
 
         [Fact]
