@@ -164,7 +164,6 @@ namespace Torritix.Asimov.Transfer
                 DetermineNumberOfSegments(remoteContentSize, customLogger);
                 foreach (HttpWebResponseSegment segment in _segments)
                 {
-                    long tempTransferedBytes = 0;
                     // The token is only polled between segments; a cancel during a segment takes
                     // effect once that segment has finished.
                     if (cancellationToken?.IsCancellationRequested == true) 
@@ -202,9 +201,7 @@ namespace Torritix.Asimov.Transfer
 
                     // Positions are inclusive; a single segment ends at the content length, one
                     // past the last byte, so the count stops at the content size.
-                    tempTransferedBytes = (Math.Min(segment.EndPosition + 1, remoteContentSize) - segment.StartPosition);
-
-                    transferedBytes += tempTransferedBytes;
+                    transferedBytes += Math.Min(segment.EndPosition + 1, remoteContentSize) - segment.StartPosition;
                     //Invoke segment function
                     interruptFunction?.Invoke(new HttpWebRequestTransferProgress(remote, local,
                         remoteContentSize, transferedBytes));
@@ -326,8 +323,7 @@ namespace Torritix.Asimov.Transfer
             // Example: 7,000,000 bytes with 3,145,728-byte pieces give 2 full pieces and a
             // remainder of 708,544 bytes.
             var segmentCount = fileSize/singleSegmentSize;
-            // The cast holds because the remainder is always smaller than the piece size.
-            var remainSegmentCount = (int)(fileSize%singleSegmentSize);
+            var remainSegmentCount = fileSize%singleSegmentSize;
 
             _startPosition = 0;
             _endPosition = singleSegmentSize - 1;
@@ -349,9 +345,9 @@ namespace Torritix.Asimov.Transfer
             {
                 // Each segment holds singleSegmentSize bytes, bounds inclusive; each later segment
                 // starts one byte after the previous end.
-                var segment = new HttpWebResponseSegment { StartPosition = _startPosition, EndPosition = (_endPosition) };
+                var segment = new HttpWebResponseSegment { StartPosition = _startPosition, EndPosition = _endPosition };
                 _segments.Add(segment);
-                _startPosition = (_endPosition + 1);
+                _startPosition = _endPosition + 1;
                 _endPosition += singleSegmentSize;
             }
 

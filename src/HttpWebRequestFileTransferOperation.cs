@@ -111,7 +111,7 @@ namespace Torritix.Asimov.Transfer
                     fileRequest.Proxy = proxy;
                 }
 
-                _res = (FileWebResponse)fileRequest.GetResponse();
+                _res = fileRequest.GetResponse();
             }
             else if (remoteUrl.StartsWith("ftp://"))
             {
@@ -143,7 +143,7 @@ namespace Torritix.Asimov.Transfer
                 {
                     webReq.Proxy = proxy;
                 }
-                _res = (HttpWebResponse)webReq.GetResponse();
+                _res = webReq.GetResponse();
             }
 
             // FileMode.Create truncates an existing file, so a new operation always writes from
