@@ -61,7 +61,7 @@ namespace Torritix.Asimov.Transfer
         }
 
         /// <summary>
-        /// //Cancels the File Download
+        /// Cancels the File Download
         /// </summary>
         public static void CancelDownload()
         {

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using Torritix.Asimov.Logger;
 using Xunit;
 
-// DownLoad keeps its operation and its stop flag in static fields, so downloads must not overlap.
+// DownLoad keeps its stop flag in a static field, so downloads of different tests must not overlap.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Torritix.Asimov.Transfer.Tests
